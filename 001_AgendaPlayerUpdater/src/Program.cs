@@ -90,7 +90,7 @@ internal static partial class Program
                     (percent, msg) => form.BeginInvoke(new Action(() =>
                     {
                         if (!pause.IsPaused) status.Text = msg;
-                        bar.Value = Math.Clamp(percent, 0, 100);
+                        bar.Value = Math.Min(Math.Max(percent, 0), 100);
                     }))));
                 status.Text = "اكتمل التحديث. جاري فتح البرنامج...";
                 bar.Value = 100;
@@ -120,10 +120,10 @@ internal static partial class Program
     private sealed class PauseSignal
     {
         private readonly object _gate = new();
-        private TaskCompletionSource? _hold;
+        private TaskCompletionSource<bool>? _hold;
         public bool IsPaused { get { lock (_gate) return _hold != null; } }
-        public void Pause() { lock (_gate) _hold ??= new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously); }
-        public void Resume() { lock (_gate) { _hold?.TrySetResult(); _hold = null; } }
+        public void Pause() { lock (_gate) _hold ??= new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously); }
+        public void Resume() { lock (_gate) { _hold?.TrySetResult(true); _hold = null; } }
         public void Wait(CancellationToken cancel)
         {
             while (true)
@@ -249,7 +249,7 @@ internal static partial class Program
             {
                 cancel.ThrowIfCancellationRequested(); pause.Wait(cancel);
                 string source = files2[i];
-                string relative = Path.GetRelativePath(staging, source);
+                string relative = source.Substring(staging.Length).TrimStart(Path.DirectorySeparatorChar);
                 if (relative.EndsWith(Path.DirectorySeparatorChar + "plugins.dat", StringComparison.OrdinalIgnoreCase)
                     || relative.Equals("plugins.dat", StringComparison.OrdinalIgnoreCase)) continue;
                 string target = Path.Combine(installDir, relative);
@@ -284,8 +284,8 @@ internal static partial class Program
         {
             try
             {
-                if (p.Id == Environment.ProcessId) continue;
-                if (!p.WaitForExit(15000)) p.Kill(entireProcessTree: true);
+                if (p.Id == Process.GetCurrentProcess().Id) continue;
+                if (!p.WaitForExit(15000)) p.Kill();
             }
             catch { }
             finally { p.Dispose(); }
@@ -304,7 +304,7 @@ internal static partial class Program
         try
         {
             Directory.CreateDirectory(directory);
-            string probe = Path.Combine(directory, ".write-probe-" + Environment.ProcessId);
+            string probe = Path.Combine(directory, ".write-probe-" + Process.GetCurrentProcess().Id);
             File.WriteAllText(probe, "ok");
             File.Delete(probe);
             return true;
@@ -314,7 +314,7 @@ internal static partial class Program
 
     private static void RelaunchElevated(string[] args)
     {
-        string? exe = Environment.ProcessPath;
+        string? exe = Application.ExecutablePath;
         if (string.IsNullOrWhiteSpace(exe)) throw new InvalidOperationException("تعذّر تحديد مسار المثبّت.");
         var quoted = args.Concat(["--elevated"]).Select(Quote);
         using var process = Process.Start(new ProcessStartInfo

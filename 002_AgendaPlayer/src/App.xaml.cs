@@ -65,6 +65,7 @@ public partial class App : Application
         var window = new MainWindow();
         MainWindow = window;
         window.Show();
+        _ = UpdateCoordinator.CheckOnStartupAsync(window);
 
         // Started only after the main window is shown, so refreshing the cache never delays the
         // first frame.

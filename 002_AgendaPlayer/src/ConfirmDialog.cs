@@ -54,7 +54,10 @@ public partial class ConfirmDialog : Window
 // Chamador estático que substitui MessageBox nativo (evita o aspecto branco do Windows)
 public static class AppDialog
 {
-    public static bool Confirm(string message, string? title = null, string? yesText = null, string? noText = null, Window? owner = null, bool attachOwner = true)
+    /// <param name="informational">Marks a prompt that informs (an update offer) rather than warns;
+    /// it is shown by the same dialog.</param>
+    public static bool Confirm(string message, string? title = null, string? yesText = null, string? noText = null, Window? owner = null, bool attachOwner = true,
+        bool informational = false)
     {
         // The defaults are resolved here as well as in the constructor, so passing null for either
         // button text always yields the localised Yes or No.

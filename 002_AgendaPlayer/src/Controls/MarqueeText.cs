@@ -21,7 +21,7 @@ namespace AgendaPlayer.Controls;
 /// ciclo de ida y vuelta con pausa en cada extremo. Solo WPF, FormattedText
 /// y un timer.
 /// </summary>
-public class MarqueeText : UserControl
+public partial class MarqueeText : UserControl
 {
     // Velocidad del deslizamiento (px por tick). A 60 Hz, 0.8 px máx.
     private const double SpeedPerTick = 0.8;
