@@ -4,9 +4,11 @@ using AgendaPlayer.Services;
 using AgendaPlayer.StandIns;
 using Xunit;
 
+// The tests set process-wide environment variables (data folder, server addresses).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace AgendaPlayer.Tests;
 
-// One class, so the tests that point AGENDA_UPDATE_URL somewhere run one after another.
 public sealed class UpdateTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("agenda-update-test").FullName;
@@ -73,7 +75,7 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task PausedDownloadResumesWithRangeAndCompletes()
+    public async Task PausedDownloadWaitsForResumeThenCompletes()
     {
         var manifest = (await UpdateClient.CheckAsync()).Manifest!;
         var control = new UpdateTransferControl();
