@@ -3,13 +3,10 @@ using System.Linq;
 
 namespace AgendaPlayer.Services.License;
 
-/// <summary>The activated key, kept in the player's data folder.</summary>
+/// <summary>The activated key, kept beside the player's saved state.</summary>
 public static class PlayerLicenseLocalStore
 {
-    public static string Folder =>
-        Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "AgendaIPTV");
-
-    public static string KeyPath => Path.Combine(Folder, "license.key");
+    public static string KeyPath => Path.Combine(PlaylistStore.DataDirectory, "license.key");
 
     public static string? LoadKey()
     {
@@ -25,7 +22,7 @@ public static class PlayerLicenseLocalStore
 
     public static void SaveKey(string key)
     {
-        Directory.CreateDirectory(Folder);
+        Directory.CreateDirectory(PlaylistStore.DataDirectory);
         File.WriteAllText(KeyPath, NormalizeKey(key));
     }
 
