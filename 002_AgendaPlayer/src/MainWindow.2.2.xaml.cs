@@ -621,44 +621,4 @@ public partial class MainWindow
         if (SettingsPage is { Visibility: Visibility.Visible }) return;
         ToggleFullscreen();
     }
-
-    /// <summary>
-    /// Duplo clique vindo do hook global: só alterna a tela cheia quando o ponto cai
-    /// no palco de vídeo desta janela.
-    /// </summary>
-    private void OnPlayerDoubleClick(int x, int y)
-    {
-        if (_overlaySuspendCount > 0 || IsPipOpen) return;
-        if (SplashOverlay is { Visibility: Visibility.Visible }) return;
-        if (SettingsPage is { Visibility: Visibility.Visible }) return;
-        if (IsPointOverHud(x, y)) return;
-
-        if (_fullscreen)
-        {
-            // na tela cheia basta o clique cair na casca ou numa janela deste processo
-            if (IsPointOverElement(WindowShell, x, y) || IsHitOurProcess(x, y)) ToggleFullscreen();
-            return;
-        }
-
-        if (!IsPointOverVideoStage(x, y)) return;
-        if (!IsHitOurProcess(x, y)) return;
-        ToggleFullscreen();
-    }
-
-    /// <summary>Atualiza listener no HWND filho VLC (chamar depois do Bind, não só no Loaded).</summary>
-    private void AttachVideoMouseSink()
-    {
-        if (VideoView is null) return;
-        nint h = VlcHwnd.Find(VideoView);
-        if (h != nint.Zero)
-            _videoMouse.Attach(h);
-    }
-
-    private bool IsPointOverVideoStage(int screenX, int screenY)
-    {
-        var stage = VideoStage is { IsVisible: true, ActualWidth: > 1 }
-            ? (FrameworkElement)VideoStage
-            : PlayerHost;
-        return IsPointOverElement(stage, screenX, screenY);
-    }
 }

@@ -87,7 +87,7 @@ public partial class MainWindow : Window
         {
             return;
         }
-        ShowCategoriesPage(animate: true);
+        ShowCategoriesPage();
         // Passing null removes the running animations; otherwise they would keep overriding the
         // local values set next.
         BrowseViewport.BeginAnimation(UIElement.OpacityProperty, null);
