@@ -56,12 +56,16 @@ public static class AppDialog
 {
     /// <param name="informational">Marks a prompt that informs (an update offer) rather than warns;
     /// it is shown by the same dialog.</param>
+    /// <param name="dangerConfirm">Paints the confirm button with the theme's DangerBrush, for
+    /// prompts that delete or cancel.</param>
     public static bool Confirm(string message, string? title = null, string? yesText = null, string? noText = null, Window? owner = null, bool attachOwner = true,
-        bool informational = false)
+        bool informational = false, bool dangerConfirm = false)
     {
         // The defaults are resolved here as well as in the constructor, so passing null for either
         // button text always yields the localised Yes or No.
         var dlg = new ConfirmDialog(title ?? Loc.T("Loc.Confirm"), message, yesText ?? Loc.T("Loc.Yes"), noText ?? Loc.T("Loc.No"));
+        if (dangerConfirm && dlg.TryFindResource("DangerBrush") is Brush danger)
+            dlg.YesButton.Background = danger;
         if (attachOwner)
         {
             dlg.Owner = owner ?? Application.Current?.MainWindow;

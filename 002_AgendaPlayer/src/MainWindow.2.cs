@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
@@ -124,7 +125,7 @@ public partial class MainWindow
             if (EpisodeSearchBox != null)
                 EpisodeSearchBox.Text = "";
             RefreshEpisodes();
-            SlideBrowse(SidePane.Episodes);
+            SlideBrowse(SidePane.Episodes, instant: false);
 
             if (!string.IsNullOrEmpty(playEpisodeId))
             {

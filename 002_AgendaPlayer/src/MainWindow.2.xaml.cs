@@ -280,7 +280,7 @@ public partial class MainWindow
     /// toward the end of that window instead of doing anything useful.
     /// </summary>
     private bool CanSeek => _mediaPlayer is not null
-                            && _playingKind is CatalogKind.Vod or CatalogKind.Series;
+                            && _playingKind is CatalogKind.Movie or CatalogKind.Series;
 
     private void WireSeekSlider(Slider slider)
     {
@@ -824,12 +824,7 @@ public partial class MainWindow
             return;
         }
 
-        _mediaLoading = loading;
-        _mediaBusyText = loading
-            ? LoadingStatus(percent)
-            : "";
-
-        UpdateBusyVisibility();
+        ApplyMediaLoading(loading, percent);
     }
 
     /// <summary>Startup, import, and credential checks — not media opening.</summary>

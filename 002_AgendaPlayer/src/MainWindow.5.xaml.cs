@@ -466,7 +466,7 @@ public partial class MainWindow
         }
         // Whole-series download needs the episode list, and that is fetched only for Xtream
         // playlists.
-        if (_currentPlaylist.Kind != PlaylistType.Xtream)
+        if (_currentPlaylist.Kind != PlaylistKind.Xtream)
         {
             AppDialog.Info(Loc.T("Loc.SeriesNoDownload"), Loc.T("Loc.Download"), owner: this);
             return;
@@ -487,7 +487,7 @@ public partial class MainWindow
                     Loc.T("Loc.DeleteDownload"), Loc.T("Loc.Delete"), Loc.T("Loc.Cancel"), owner: this, dangerConfirm: true)) return;
             StopIfPlaying(item);
             _downloads.CancelSeries(_currentPlaylist.Id, item.Id);
-            RemoveFavorite(item, confirm: false);
+            RemoveFavorite(item, onlyFromDownload: false);
             return;
         }
         List<EpisodeItem> episodes;
@@ -519,7 +519,7 @@ public partial class MainWindow
                     Loc.T("Loc.DeleteDownload"), Loc.T("Loc.Delete"), Loc.T("Loc.Cancel"), owner: this, dangerConfirm: true)) return;
             StopIfPlaying(item);
             _downloads.CancelSeries(_currentPlaylist.Id, item.Id);
-            RemoveFavorite(item, confirm: false);
+            RemoveFavorite(item, onlyFromDownload: false);
             return;
         }
         if (!AppDialog.Confirm(Loc.T("Loc.DownloadSeriesQ", pending.Count, item.Name),

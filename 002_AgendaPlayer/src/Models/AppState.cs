@@ -7,7 +7,7 @@ public enum PlaylistKind { Xtream, M3u }
 
 public enum CatalogKind { Live, Movie, Series }
 
-public enum DownloadStatus { None, Queued, Downloading, Completed, Failed, Partial }
+public enum DownloadStatus { None, Queued, Downloading, Completed, Failed, Partial, Cancelled }
 
 /// <summary>Everything the player keeps across restarts (saved by PlaylistStore).</summary>
 public sealed class AppState

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Threading;
+using AgendaPlayer.Controls;
 
 namespace AgendaPlayer.Services;
 
