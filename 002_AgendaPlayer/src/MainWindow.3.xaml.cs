@@ -11,6 +11,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using AgendaPlayer.Controls;
 using AgendaPlayer.Models;
 using AgendaPlayer.Services;
 
