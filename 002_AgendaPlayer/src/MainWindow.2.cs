@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using LibVLCSharp.Shared;
+using AgendaPlayer.Controls;
 using AgendaPlayer.Models;
 using AgendaPlayer.Services;
 

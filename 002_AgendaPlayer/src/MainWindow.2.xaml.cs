@@ -542,7 +542,7 @@ public partial class MainWindow
         // The current live channel is restarted, with the guard turned on or off according to the
         // new level.
         Play(_nowItem.PlayUrl, NowPlaying.Text, _nowItem.Plot, CatalogKind.Live, _nowItem,
-            guard: LiveGuard.IsOn(_liveGuardLevel));
+            protectLive: LiveGuard.IsOn(_liveGuardLevel));
     }
 
     private void ApplyLiveGuardChrome()

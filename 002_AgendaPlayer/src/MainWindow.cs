@@ -24,6 +24,84 @@ namespace AgendaPlayer;
 
 public partial class MainWindow : Window
 {
+    public MainWindow()
+    {
+        InitializeComponent();
+        _state = PlaylistStore.Load();
+        _libVlc = new LibVLC();
+        _mediaPlayer = new LibVLCSharp.Shared.MediaPlayer(_libVlc) { Volume = (int)VolumeSlider.Value };
+        _mediaPlayer.TimeChanged += MediaPlayerOnTimeChanged;
+        _mediaPlayer.EndReached += MediaPlayerOnEndReached;
+        _mediaPlayer.Opening += MediaPlayerOnOpening;
+        _mediaPlayer.Buffering += MediaPlayerOnBuffering;
+        _mediaPlayer.Playing += MediaPlayerOnPlaying;
+        _mediaPlayer.Paused += MediaPlayerOnPaused;
+        _mediaPlayer.EncounteredError += MediaPlayerOnError;
+        VideoView.MediaPlayer = _mediaPlayer;
+        _videoMouse = new VideoMouseSink(OnVideoSinkMoved, OnVideoDoubleClick);
+        _revealTimer.Tick += RevealMediaAfterPlay;
+        _hudTimer.Tick += (_, _) => HideFsBar();
+        WireSeekSlider(SeekSlider);
+        WireSeekSlider(FsSeekSlider);
+        _downloads = new DownloadManager(_state, Dispatcher);
+        _downloads.Changed += OnDownloadChanged;
+        Loc.Changed += (_, _) => ApplyLanguageUi();
+        ComponentDispatcher.ThreadFilterMessage += FilterFullscreenKeys;
+        SourceInitialized += (_, _) =>
+        {
+            _hwndSource = HwndSource.FromHwnd(new WindowInteropHelper(this).Handle);
+            _hwndSource?.AddHook(WindowProc);
+            _mouseHook = new MouseHook(OnPlayerDoubleClick);
+            SyncMaximizeChrome();
+        };
+        Loaded += (_, _) =>
+        {
+            SplashOverlay.Visibility = Visibility.Collapsed;
+            _splashDone = true;
+            ApplyLanguageUi();
+            ShowIdleSurface();
+            UpdateBusyVisibility();
+            StartNetworkWatch();
+            var last = _state.Playlists.FirstOrDefault(p => p.Id == _state.LastPlaylistId) ?? _state.Playlists.FirstOrDefault();
+            if (last != null)
+                _ = LoadPlaylistAsync(last);
+            else
+                ApplyCatalog();
+        };
+    }
+
+    private void TitleBarMouseDown(object sender, MouseButtonEventArgs e)
+    {
+        if (e.ClickCount == 2)
+            ToggleMaximized();
+        else if (WindowState == WindowState.Maximized)
+            StartDragFromMaximized();
+        else
+            DragMove();
+    }
+
+    private void MinimizeClicked(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
+
+    private void MaximizeClicked(object sender, RoutedEventArgs e) => ToggleMaximized();
+
+    /// <summary>
+    /// When the network comes back, a live channel that was playing is started again, since its
+    /// stream broke with the connection.
+    /// </summary>
+    private void StartNetworkWatch() => NetworkChange.NetworkAvailabilityChanged += NetworkAvailabilityChanged;
+
+    private void StopNetworkWatch() => NetworkChange.NetworkAvailabilityChanged -= NetworkAvailabilityChanged;
+
+    private void NetworkAvailabilityChanged(object? sender, NetworkAvailabilityEventArgs e)
+    {
+        if (!e.IsAvailable) return;
+        Dispatcher.BeginInvoke(() =>
+        {
+            if (_nowItem is { Kind: CatalogKind.Live } live && _currentMedia != null)
+                Play(live.PlayUrl, NowPlaying.Text, live.Plot, CatalogKind.Live, live, protectLive: LiveGuard.IsOn(_liveGuardLevel));
+        });
+    }
+
     /// <summary>
     /// Ignored in fullscreen so the fullscreen layout is not disturbed.
     /// </summary>
