@@ -1,6 +1,7 @@
 // STAND-IN: a local Xtream-style panel. It answers player_api.php (login, categories, streams,
 // series and series info) and get.php (an M3U list) from panel-data.json, and serves a short
-// generated media payload for every stream URL. It is not a real panel.
+// generated media payload for every stream URL (a live HLS window for ".m3u8" live links). It is
+// not a real panel.
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -36,6 +37,8 @@ public sealed class PanelServer : StandInServer
         if (path != "/player_api.php")
         {
             var parts = path.Trim('/').Split('/');
+            if (parts.Length == 4 && parts[0] == "live" && parts[3].EndsWith(".m3u8"))
+                return WriteTextAsync(context.Response, LiveHls(parts[3][..^5]), "application/vnd.apple.mpegurl");
             if (parts.Length == 4 && parts[0] is "live" or "movie" or "series")
                 return WriteBytesAsync(context, Media, "video/mp2t");
             context.Response.StatusCode = 404;
@@ -59,6 +62,20 @@ public sealed class PanelServer : StandInServer
             _ => new JsonArray(),
         };
         return WriteTextAsync(context.Response, answer!.ToJsonString(), "application/json");
+    }
+
+    private readonly DateTime _started = DateTime.UtcNow;
+
+    /// <summary>
+    /// A live HLS window as panels give for ".m3u8" stream links: three 4-second segments whose
+    /// sequence moves on with the clock; each segment answers the media payload.
+    /// </summary>
+    private string LiveHls(string id)
+    {
+        var seq = (int)(DateTime.UtcNow - _started).TotalSeconds / 4;
+        var sb = new StringBuilder($"#EXTM3U\n#EXT-X-VERSION:3\n#EXT-X-TARGETDURATION:4\n#EXT-X-MEDIA-SEQUENCE:{seq}\n");
+        for (var n = seq; n < seq + 3; n++) sb.Append($"#EXTINF:4.0,\n{id}_{n}.ts\n");
+        return sb.ToString();
     }
 
     private string M3u()

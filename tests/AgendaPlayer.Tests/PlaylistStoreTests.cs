@@ -4,6 +4,7 @@ using Xunit;
 
 namespace AgendaPlayer.Tests;
 
+[Collection("data directory")]
 public sealed class PlaylistStoreTests
 {
     [Fact]
