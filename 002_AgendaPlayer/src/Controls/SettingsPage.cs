@@ -36,7 +36,7 @@ public sealed class SettingsPage : UserControl
 
         var playlistButtons = Row(
             Action("Loc.AddPlaylist", () => EditPlaylist(null)),
-            Action("Loc.Edit", () => EditPlaylist(_playlists.SelectedItem as SavedPlaylist)),
+            Action("Loc.Edit", () => { if (_playlists.SelectedItem is SavedPlaylist p) EditPlaylist(p); }),
             Action("Loc.Delete", DeletePlaylist));
         var update = Action("Loc.UpdateApp", async () =>
             await UpdateCoordinator.CheckManualAsync(Window.GetWindow(this), new Progress<string>(t => _updateStatus.Text = t)));

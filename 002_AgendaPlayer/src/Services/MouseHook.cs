@@ -1,14 +1,15 @@
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace AgendaPlayer.Services;
 
 /// <summary>
 /// A low-level mouse hook for the player window. The video is a native child window that WPF
 /// never sees input from, so double clicks over it are found here, by time and distance, and
-/// pointer moves are handed to <see cref="Moved"/> while fullscreen wants them. Both arrive on the
-/// thread that created the hook, in screen pixels.
+/// pointer moves are handed to <see cref="Moved"/> while fullscreen wants them. Both are posted
+/// to the thread that created the hook, in screen pixels, so the hook itself returns at once.
 /// </summary>
 internal sealed class MouseHook : IDisposable
 {
@@ -18,6 +19,9 @@ internal sealed class MouseHook : IDisposable
 
     private readonly Action<int, int> _doubleClick;
     private readonly HookProc _proc;
+    private readonly SynchronizationContext? _context = SynchronizationContext.Current;
+    private bool _movePosted;
+    private NativePoint _lastMove;
     private nint _hook;
     private long _lastDownTick;
     private NativePoint _lastDown;
@@ -39,8 +43,20 @@ internal sealed class MouseHook : IDisposable
         {
             var p = Marshal.PtrToStructure<NativePoint>(lParam);
             var msg = (int)wParam;
-            if (msg == WmMouseMove)
-                Moved?.Invoke(p.X, p.Y);
+            if (msg == WmMouseMove && Moved != null)
+            {
+                // Moves are folded: only the newest point is delivered when the post runs.
+                _lastMove = p;
+                if (!_movePosted)
+                {
+                    _movePosted = true;
+                    Post(() =>
+                    {
+                        _movePosted = false;
+                        Moved?.Invoke(_lastMove.X, _lastMove.Y);
+                    });
+                }
+            }
             else if (msg == WmLButtonDown)
             {
                 var now = Environment.TickCount64;
@@ -51,7 +67,7 @@ internal sealed class MouseHook : IDisposable
                     && Math.Abs(p.Y - _lastDown.Y) <= GetSystemMetrics(37) / 2)
                 {
                     _lastDownTick = 0;
-                    _doubleClick(p.X, p.Y);
+                    Post(() => _doubleClick(p.X, p.Y));
                 }
                 else
                 {
@@ -61,6 +77,12 @@ internal sealed class MouseHook : IDisposable
             }
         }
         return CallNextHookEx(_hook, code, wParam, lParam);
+    }
+
+    private void Post(Action action)
+    {
+        if (_context is null) action();
+        else _context.Post(_ => action(), null);
     }
 
     public void Dispose()
