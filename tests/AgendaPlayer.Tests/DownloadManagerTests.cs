@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Reflection;
 using System.Windows.Threading;
 using AgendaPlayer.Models;
 using AgendaPlayer.Services;
@@ -34,6 +36,13 @@ public sealed class DownloadManagerTests : IDisposable
             if (r.Key == key && r.Status is DownloadStatus.Completed or DownloadStatus.Failed) done.TrySetResult(r);
         };
         return done.Task.WaitAsync(TimeSpan.FromSeconds(20));
+    }
+
+    // A worker reports its end just before it lets go of its key; a retry of that key waits for it.
+    private static void WaitForWorker(DownloadManager downloads, string key)
+    {
+        var running = (IDictionary)typeof(DownloadManager).GetField("_tokens", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(downloads)!;
+        Assert.True(SpinWait.SpinUntil(() => !running.Contains(key), 5000));
     }
 
     // Built as the main window builds a film's record.
@@ -115,6 +124,7 @@ public sealed class DownloadManagerTests : IDisposable
         Assert.False(File.Exists(playlist.LocalPath));
 
         // The retry reuses the failed record and writes over what an earlier try left behind.
+        WaitForWorker(downloads, missing.Key);
         File.WriteAllText(missing.LocalPath + ".part", "left over from a broken try");
         var retried = Finished(downloads, missing.Key);
         downloads.Enqueue(MovieRecord(movie, $"{_panel.BaseUrl}/movie/demo/demo-pass/501.mp4"));
