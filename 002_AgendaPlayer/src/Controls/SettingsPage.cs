@@ -59,11 +59,9 @@ public sealed class SettingsPage : UserControl
     /// <summary>Shows the saved state; the current playlist is preselected.</summary>
     public void Bind(AppState state, SavedPlaylist? playlist, XtreamSession? session)
     {
-        _binding = true;
         _state = state;
-        _playlists.ItemsSource = null;
-        _playlists.ItemsSource = state.Playlists;
-        _playlists.SelectedItem = playlist;
+        Refresh(playlist);
+        _binding = true;
         _account.Text = session == null ? "" : session.ExpiresAt is { } exp
             ? $"{session.Status} · {exp:yyyy-MM-dd}"
             : session.Status;
@@ -76,10 +74,8 @@ public sealed class SettingsPage : UserControl
     /// <summary>Lets go of the state and lists while the page is closed.</summary>
     public void Sleep()
     {
-        _binding = true;
-        _playlists.ItemsSource = null;
         _state = null;
-        _binding = false;
+        Refresh(null);
     }
 
     private void Choose()
