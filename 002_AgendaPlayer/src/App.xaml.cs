@@ -46,6 +46,9 @@ public partial class App : Application
         UsageReporter = new UsageReporter();
         UsageReporter.Start();
 
+        // The activation dialog may be the only window for a while; closing it must not end the
+        // app, so shutdown is explicit until the main window exists.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
         if (PlayerLicenseConfig.IsLicenseRequired)
         {
             LicenseGuard = new PlayerLicenseGuard();
@@ -64,6 +67,7 @@ public partial class App : Application
 
         var window = new MainWindow();
         MainWindow = window;
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
         window.Show();
         _ = UpdateCoordinator.CheckOnStartupAsync(window);
 

@@ -81,7 +81,7 @@ public partial class MainWindow
         // at once and only the slide-in runs, starting at full opacity.
         if (BrowseViewport.ActualWidth < 8)
         {
-            RefreshCategories();
+            ShowCategoriesPage(true);
             // RefreshCategories can re-enter this path through selection events, so the token is
             // checked again before the slide-in starts.
             if (token != _sectionAnimToken) return;
@@ -98,15 +98,7 @@ public partial class MainWindow
         // The fade-out and the slide-out run together for 170 ms. The list is swapped only once
         // the content is invisible, and then it slides back in from the opposite side over 260 ms.
         var fadeOut = new DoubleAnimation(0, outTime) { EasingFunction = ease };
-        fadeOut.Completed += (_, _) =>
-        {
-            if (token != _sectionAnimToken) return;
-            RefreshCategories();
-            if (token != _sectionAnimToken) return;
-            BrowseSlide.BeginAnimation(
-                TranslateTransform.XProperty,
-                new DoubleAnimation(dx, 0, inTime) { EasingFunction = ease });
-        };
+        fadeOut.Completed += (_, _) => FinishSectionSlide(token, dx, inTime, ease);
         BrowseViewport.BeginAnimation(OpacityProperty, fadeOut);
         BrowseSlide.BeginAnimation(
             TranslateTransform.XProperty,

@@ -279,21 +279,23 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (e.Key == Key.Space && SearchBox?.IsKeyboardFocusWithin != true)
+        // Space and the arrows type and move the caret in either search box.
+        var typing = SearchBox?.IsKeyboardFocusWithin == true || EpisodeSearchBox?.IsKeyboardFocusWithin == true;
+        if (e.Key == Key.Space && !typing)
         {
             TogglePlayPause();
             e.Handled = true;
             return;
         }
 
-        if (e.Key == Key.Left && SearchBox?.IsKeyboardFocusWithin != true)
+        if (e.Key == Key.Left && !typing)
         {
             SeekBy(TimeSpan.FromSeconds(-10));
             e.Handled = true;
             return;
         }
 
-        if (e.Key == Key.Right && SearchBox?.IsKeyboardFocusWithin != true)
+        if (e.Key == Key.Right && !typing)
         {
             SeekBy(TimeSpan.FromSeconds(10));
             e.Handled = true;

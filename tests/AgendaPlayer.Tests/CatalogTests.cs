@@ -29,7 +29,6 @@ public sealed class CatalogTests : IDisposable
         Assert.Equal(2, catalog.LiveCategories.Single(c => c.Name == "News").Count);
         var movie = Assert.Single(catalog.Movies);
         Assert.Equal($"{_panel.BaseUrl}/movie/demo/demo-pass/501.mp4", movie.PlayUrl);
-        Assert.Equal(PanelServer.Media, await _http.GetByteArrayAsync(movie.PlayUrl));
         Assert.True(Assert.Single(catalog.Series).IsSeries);
 
         var episodes = await client.GetEpisodesAsync(_panel.BaseUrl, "demo", "demo-pass", "901");

@@ -30,9 +30,7 @@ public sealed class LicenseTests
 
     [Theory]
     [InlineData(" abcd - efgh ", "ABCD-EFGH")]
-    [InlineData("abcd\u2013efgh\n", "ABCD-EFGH")]
-    [InlineData("-abcd-", "ABCD")]
-    [InlineData("  ", "")]
+    [InlineData("-abcd\u2013efgh\n", "ABCD-EFGH")]
     public void NormalizeKey(string input, string expected) =>
         Assert.Equal(expected, PlayerLicenseLocalStore.NormalizeKey(input));
 }

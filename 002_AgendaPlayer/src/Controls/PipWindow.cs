@@ -79,8 +79,14 @@ public sealed class PipWindow : Window
         MouseEnter += (_, _) => RefreshOpacity();
         MouseLeave += (_, _) => RefreshOpacity();
         MouseDoubleClick += (_, _) => RestoreRequested?.Invoke();
-        // Closing with the window's own button returns playback to the main window.
-        Closing += (_, _) => { if (!_quiet) RestoreRequested?.Invoke(); };
+        // Closing with the window's own button returns playback to the main window; the window is
+        // already closing then, so CloseQuietly must not close it again.
+        Closing += (_, _) =>
+        {
+            if (_quiet) return;
+            _quiet = true;
+            RestoreRequested?.Invoke();
+        };
     }
 
     public async Task AttachAsync(MediaPlayer player)
@@ -93,6 +99,7 @@ public sealed class PipWindow : Window
     /// <summary>Closes without asking the main window to restore playback.</summary>
     public void CloseQuietly()
     {
+        if (_quiet) return;
         _quiet = true;
         Close();
     }
