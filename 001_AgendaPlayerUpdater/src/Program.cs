@@ -224,6 +224,7 @@ internal static partial class Program
         CancellationToken cancel, Action<int, string?> status)
     {
         string staging = Path.Combine(Path.GetTempPath(), "agenda-iptv-update-" + Guid.NewGuid().ToString("N"));
+        string backup = staging + "-backup";
         Directory.CreateDirectory(staging);
         try
         {
@@ -245,18 +246,40 @@ internal static partial class Program
             }
 
             var files2 = Directory.EnumerateFiles(staging, "*", SearchOption.AllDirectories).ToList();
-            for (int i = 0; i < files2.Count; i++)
+            // Each installed file is saved before it is replaced, so a stop or a failure part-way
+            // puts the old install back instead of leaving old and new files mixed.
+            var replaced = new List<string>();
+            try
             {
-                cancel.ThrowIfCancellationRequested(); pause.Wait(cancel);
-                string source = files2[i];
-                string relative = source.Substring(staging.Length).TrimStart(Path.DirectorySeparatorChar);
-                if (relative.EndsWith(Path.DirectorySeparatorChar + "plugins.dat", StringComparison.OrdinalIgnoreCase)
-                    || relative.Equals("plugins.dat", StringComparison.OrdinalIgnoreCase)) continue;
-                string target = Path.Combine(installDir, relative);
-                string? targetDir = Path.GetDirectoryName(target);
-                if (!string.IsNullOrEmpty(targetDir)) Directory.CreateDirectory(targetDir);
-                CopyOver(source, target);
-                if (i % 20 == 0) status(50 + (int)(48.0 * (i + 1) / Math.Max(files2.Count, 1)), "نسخ الملفات...");
+                for (int i = 0; i < files2.Count; i++)
+                {
+                    cancel.ThrowIfCancellationRequested(); pause.Wait(cancel);
+                    string source = files2[i];
+                    string relative = source.Substring(staging.Length).TrimStart(Path.DirectorySeparatorChar);
+                    if (relative.EndsWith(Path.DirectorySeparatorChar + "plugins.dat", StringComparison.OrdinalIgnoreCase)
+                        || relative.Equals("plugins.dat", StringComparison.OrdinalIgnoreCase)) continue;
+                    string target = Path.Combine(installDir, relative);
+                    string? targetDir = Path.GetDirectoryName(target);
+                    if (!string.IsNullOrEmpty(targetDir)) Directory.CreateDirectory(targetDir);
+                    string saved = Path.Combine(backup, relative);
+                    if (File.Exists(target))
+                    {
+                        Directory.CreateDirectory(Path.GetDirectoryName(saved)!);
+                        File.Copy(target, saved, overwrite: true);
+                    }
+                    replaced.Add(relative);
+                    CopyOver(source, target);
+                    if (i % 20 == 0) status(50 + (int)(48.0 * (i + 1) / Math.Max(files2.Count, 1)), "نسخ الملفات...");
+                }
+            }
+            catch
+            {
+                foreach (string relative in replaced)
+                {
+                    string saved = Path.Combine(backup, relative), target = Path.Combine(installDir, relative);
+                    try { if (File.Exists(saved)) CopyOver(saved, target); else TryDelete(target); } catch { }
+                }
+                throw;
             }
             TryDelete(Path.Combine(installDir, "libvlc", "win-x64", "plugins", "plugins.dat"));
             TryDelete(Path.Combine(installDir, "libvlc", "win-x86", "plugins", "plugins.dat"));
@@ -264,6 +287,7 @@ internal static partial class Program
         finally
         {
             try { Directory.Delete(staging, recursive: true); } catch { }
+            try { Directory.Delete(backup, recursive: true); } catch { }
         }
     }
 
