@@ -13,8 +13,8 @@ public partial class AddPlaylistWindow : Window
 {
     private readonly SavedPlaylist? _existing;
     /// <summary>
-    /// Holds the last successful Xtream test; cleared on any failed or M3U test so Save never
-    /// copies expiry or status from a stale login.
+    /// Holds the last successful Xtream test; cleared on any failed or M3U test and on any edit of
+    /// the server, user or password, so Save never copies expiry or status from a stale login.
     /// </summary>
     private XtreamSession? _testedSession;
 
@@ -144,6 +144,8 @@ public partial class AddPlaylistWindow : Window
         }
     }
 
+    private void LoginChanged(object sender, RoutedEventArgs e) => _testedSession = null;
+
     private string ResolvePassword()
     {
         if (!string.IsNullOrEmpty(PasswordBox.Password))
@@ -203,8 +205,8 @@ public partial class AddPlaylistWindow : Window
 
             if (connectionChanged)
             {
-                // With no successful test since the dialog opened, this clears ExpiresAt and
-                // Status instead of keeping values from the old connection.
+                // With no successful test of these fields, this clears ExpiresAt and Status
+                // instead of keeping values from the old connection.
                 result.ExpiresAt = _testedSession?.ExpiresAt;
                 result.Status = _testedSession?.Status;
             }

@@ -182,8 +182,11 @@ public partial class MainWindow
         foreach (var x in list)
         {
             // Favorite and download flags are recomputed on every refresh, because the items are
-            // shared catalog objects and may carry stale flags from another playlist.
-            x.IsFavorite = IsFavorite(x);
+            // shared catalog objects and may carry stale flags from another playlist. An episode
+            // favorite row takes its flag from its own episode entry.
+            x.IsFavorite = string.IsNullOrEmpty(x.FavoriteEpisodeId)
+                ? IsFavorite(x)
+                : IsEpisodeFavorite(x.Id, x.FavoriteEpisodeId);
             if (_currentPlaylist != null) _downloads.ApplyTo(x, _currentPlaylist.Id);
         }
 
@@ -320,9 +323,10 @@ public partial class MainWindow
     {
         if (_currentPlaylist == null || string.IsNullOrWhiteSpace(item.Id)) return;
         var pid = _currentPlaylist.Id;
+        // An episode favorite row stands for its own episode entry, not for the whole series.
         var existing = _state.Favorites.FirstOrDefault(f =>
             f.PlaylistId == pid && f.Kind == item.Kind && f.ItemId == item.Id
-            && string.IsNullOrEmpty(f.EpisodeId));
+            && (f.EpisodeId ?? "") == (item.FavoriteEpisodeId ?? ""));
         var adding = existing == null;
         if (existing != null)
         {

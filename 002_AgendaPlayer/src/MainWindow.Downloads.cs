@@ -48,9 +48,9 @@ public partial class MainWindow
             // Playback is stopped first so the player does not hold the file while it is deleted.
             StopIfPlaying(item);
             _downloads.Cancel(key, deleteFile: true);
-            // Deleting a finished save removes the favourite even when the user added it by hand,
-            // unlike the cancel branch above.
-            RemoveFavorite(item, onlyFromDownload: false);
+            // Deleting a finished save removes the favourite the download added; one the user
+            // added by hand stays.
+            RemoveFavorite(item, onlyFromDownload: true);
             return;
         }
 

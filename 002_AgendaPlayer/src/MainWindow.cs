@@ -541,7 +541,7 @@ public partial class MainWindow : Window
         var hintAlign = rtl ? HorizontalAlignment.Right : HorizontalAlignment.Left;
         // The 36-unit side is reserved for the search icon, so it moves to the left edge in
         // right-to-left layouts.
-        var hintPad = rtl ? new Thickness(0, 0, 36, 0) : new Thickness(14, 0, 36, 0);
+        var hintPad = rtl ? new Thickness(36, 0, 14, 0) : new Thickness(14, 0, 36, 0);
         var fieldPad = rtl ? new Thickness(36, 0, 14, 0) : new Thickness(14, 0, 36, 0);
 
         if (SearchBox != null)
@@ -732,7 +732,9 @@ public partial class MainWindow : Window
         }
         finally
         {
-            SetBusy(false);
+            // A load cancelled by a newer one leaves the busy screen to that load.
+            if (_loadCts?.Token == cancel)
+                SetBusy(false);
         }
     }
 

@@ -239,7 +239,10 @@ namespace AgendaPlayer
             // appear without reopening the category.
             foreach (CatalogItem it in filtered)
             {
-                it.IsFavorite = IsFavorite(it);
+                // An episode favourite row takes its flag from its own episode entry.
+                it.IsFavorite = string.IsNullOrEmpty(it.FavoriteEpisodeId)
+                    ? IsFavorite(it)
+                    : IsEpisodeFavorite(it.Id, it.FavoriteEpisodeId);
                 if (_currentPlaylist != null)
                     _downloads.ApplyTo(it, _currentPlaylist.Id);
             }
@@ -403,8 +406,9 @@ namespace AgendaPlayer
             // them too, so a favourite and its offline files go together.
             if (_currentPlaylist == null || string.IsNullOrWhiteSpace(item.Id)) return;
             string pid = _currentPlaylist.Id;
+            // An episode favourite row stands for its own episode entry, not for the whole series.
             FavoriteEntry? fav = _state.Favorites.FirstOrDefault(f => f.PlaylistId == pid && f.Kind == item.Kind
-                && f.ItemId == item.Id && string.IsNullOrEmpty(f.EpisodeId));
+                && f.ItemId == item.Id && (f.EpisodeId ?? "") == (item.FavoriteEpisodeId ?? ""));
             // nowFav is the state after the toggle: true when no entry existed yet.
             bool nowFav = fav == null;
             if (fav != null)

@@ -96,6 +96,10 @@ public sealed class DownloadManagerTests : IDisposable
         Assert.Equal(DownloadStatus.Completed, series.DownloadStatus);
         Assert.Equal(records.Count, PlaylistStore.Load().Downloads.Count(d => d.Status == DownloadStatus.Completed));
 
+        // Cancelling a finished film without deleting keeps its record and its file.
+        downloads.Cancel(records[0].Key, deleteFile: false);
+        Assert.True(downloads.HasLocal(records[0].Key));
+
         // Deleting a finished film removes its file and its record.
         var moviePath = records[0].LocalPath;
         downloads.DeleteCompleted(records[0].Key);

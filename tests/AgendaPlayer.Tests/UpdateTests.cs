@@ -64,10 +64,12 @@ public sealed class UpdateTests : IDisposable
         Assert.False(result.UpdateAvailable);
     }
 
-    [Fact]
-    public async Task DownloadWithWrongHashIsRefused()
+    [Theory]
+    [InlineData("0000000000000000000000000000000000000000000000000000000000000000")]
+    [InlineData("")]
+    public async Task DownloadWithWrongOrMissingHashIsRefused(string hash)
     {
-        _server.Sha256Override = new string('0', 64);
+        _server.Sha256Override = hash;
         var manifest = (await UpdateClient.CheckAsync()).Manifest!;
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
             UpdateClient.DownloadPackageAsync(manifest, null, new UpdateTransferControl()));

@@ -155,21 +155,27 @@ public sealed class DownloadManager : IDisposable
         if (r is null)
             return;
 
-        TryDelete(r.LocalPath);
-        // Both the finished file and the partial file are removed, whatever deleteFile says.
+        // A completed record stays in the list, with its finished file, when deleteFile is false;
+        // every other state is removed with its files.
+        var keep = !deleteFile && r.Status == DownloadStatus.Completed;
+        if (!keep)
+            TryDelete(r.LocalPath);
         TryDelete(r.LocalPath + ".part");
-        // A completed record stays in the list when deleteFile is false; every other state is
-        // removed.
-        if (deleteFile || r.Status != DownloadStatus.Completed)
+        if (!keep)
         {
             lock (_gate)
                 _state.Downloads.RemoveAll(x => x.Key == key);
         }
 
-        PlaylistStore.Save(_state);
-        // Status is reset after saving, so subscribers see None even when the record was kept.
-        r.Status = DownloadStatus.None;
-        r.Progress = 0;
+        lock (_gate)
+            PlaylistStore.Save(_state);
+        // Status is reset after saving, so subscribers see None for a removed record; a kept one
+        // stays Completed.
+        if (!keep)
+        {
+            r.Status = DownloadStatus.None;
+            r.Progress = 0;
+        }
         Raise(r);
     }
 
@@ -411,7 +417,8 @@ public sealed class DownloadManager : IDisposable
                     _state.Downloads.RemoveAll(x => x.Key == key);
                 r.Status = DownloadStatus.None;
                 r.Progress = 0;
-                PlaylistStore.Save(_state);
+                lock (_gate)
+                    PlaylistStore.Save(_state);
                 Raise(r);
             }
         }
@@ -426,7 +433,8 @@ public sealed class DownloadManager : IDisposable
                 // Failed so it can be retried.
                 r.Status = DownloadStatus.Failed;
                 r.Progress = 0;
-                PlaylistStore.Save(_state);
+                lock (_gate)
+                    PlaylistStore.Save(_state);
                 Raise(r);
             }
         }
@@ -512,7 +520,9 @@ public sealed class DownloadManager : IDisposable
         File.Move(part, rec.LocalPath, overwrite: true);
         rec.Status = DownloadStatus.Completed;
         rec.Progress = 100;
-        PlaylistStore.Save(_state);
+        // Saving reads the shared lists, so it holds the lock that guards them.
+        lock (_gate)
+            PlaylistStore.Save(_state);
         Raise(rec);
     }
 

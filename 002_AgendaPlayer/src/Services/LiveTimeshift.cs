@@ -25,6 +25,7 @@ internal sealed class LiveTimeshift : IAsyncDisposable
     private readonly List<Segment> _segments = new();
     private readonly string _dir;
     private Task _loop;
+    private CancellationTokenSource? _linked;
     private int _index;
     private double _targetDuration = 6;
     private bool _ready;
@@ -53,7 +54,7 @@ internal sealed class LiveTimeshift : IAsyncDisposable
         var shift = new LiveTimeshift(dir);
         try
         {
-            var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, shift._cts.Token);
+            var linked = shift._linked = CancellationTokenSource.CreateLinkedTokenSource(ct, shift._cts.Token);
             var playlistUrl = await shift.ResolveMediaPlaylistAsync(sourceUrl, linked.Token).ConfigureAwait(false);
             if (playlistUrl == null)
             {
@@ -91,6 +92,11 @@ internal sealed class LiveTimeshift : IAsyncDisposable
                     return shift;
                 }
 
+                // A follow loop that has ended, or a wait past the safety limit with too little
+                // buffered, gives up the shift so the caller plays the source directly.
+                if (shift._loop.IsCompleted || DateTime.UtcNow - started > target + TimeSpan.FromSeconds(45))
+                    break;
+
                 // Cancellation here throws into the first catch, which falls through to dispose
                 // and return null.
                 await Task.Delay(400, ct).ConfigureAwait(false);
@@ -106,8 +112,8 @@ internal sealed class LiveTimeshift : IAsyncDisposable
             return null;
         }
 
-        // Reached after cancellation; the caller always gets either a started shift or null, never
-        // a half-built one.
+        // Reached after cancellation or a give-up; the caller always gets either a started shift or
+        // null, never a half-built one.
         await shift.DisposeAsync().ConfigureAwait(false);
         return null;
     }
@@ -215,7 +221,8 @@ internal sealed class LiveTimeshift : IAsyncDisposable
             catch
             {
                 seen.Remove(segUrl); // نحاول مرة أخرى في دورة لاحقة
-                continue;
+                // Later segments wait for the next pass too, so the retried one keeps its place.
+                break;
             }
 
             // Counted only after the whole download succeeded, so a failed segment never reaches
@@ -269,7 +276,7 @@ internal sealed class LiveTimeshift : IAsyncDisposable
         File.WriteAllText(tmp, sb.ToString(), new UTF8Encoding(false));
         try
         {
-            File.Copy(tmp, PlayPath, overwrite: true);
+            File.Move(tmp, PlayPath, overwrite: true);
         }
         finally
         {
@@ -380,6 +387,7 @@ internal sealed class LiveTimeshift : IAsyncDisposable
             try { await _loop.ConfigureAwait(false); } catch { }
         }
         _http.Dispose();
+        _linked?.Dispose();
         _cts.Dispose();
         try
         {

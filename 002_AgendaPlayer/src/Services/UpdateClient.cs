@@ -155,8 +155,9 @@ internal static class UpdateClient
 
             progress?.Report(new UpdateTransfer(100, Loc.T("Loc.DownloadVerified")));
             var actualSha = ComputeSha256(partial);
-            if (!string.IsNullOrWhiteSpace(manifest.PackageSha256)
-                && !actualSha.Equals(manifest.PackageSha256.Trim(), StringComparison.OrdinalIgnoreCase))
+            // A manifest without a hash gives nothing to verify against, so the package is refused.
+            if (string.IsNullOrWhiteSpace(manifest.PackageSha256)
+                || !actualSha.Equals(manifest.PackageSha256.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 File.Delete(partial);
                 throw new InvalidOperationException(Loc.T("Loc.ChecksumFail"));

@@ -29,8 +29,17 @@ internal static class UpdateCoordinator
         _autoPromptShown = true;
 
         var dispatcher = Application.Current.Dispatcher;
+        // Awaiting the dispatcher would not move this method onto the UI thread, so off it the
+        // prompt and the download it starts run through the dispatcher.
         if (!dispatcher.CheckAccess())
-            await dispatcher.InvokeAsync(() => { }).Task.ConfigureAwait(true);
+        {
+            await dispatcher.InvokeAsync(async () =>
+            {
+                if (PromptInstall(result.Manifest, owner))
+                    await DownloadAndApplyAsync(result.Manifest, owner, null).ConfigureAwait(true);
+            }).Task.Unwrap().ConfigureAwait(true);
+            return;
+        }
 
         if (PromptInstall(result.Manifest, owner))
             await DownloadAndApplyAsync(result.Manifest, owner, null).ConfigureAwait(true);
