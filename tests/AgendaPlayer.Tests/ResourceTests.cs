@@ -6,7 +6,7 @@ namespace AgendaPlayer.Tests;
 
 public sealed class ResourceTests
 {
-    private static readonly string Src = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../002_AgendaPlayer/src"));
+    private static readonly string Src = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../AgendaPlayer"));
 
     private static HashSet<string> Keys(string file) =>
         XDocument.Load(file).Root!.Elements()

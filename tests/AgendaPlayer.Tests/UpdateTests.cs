@@ -100,7 +100,7 @@ public sealed class UpdateTests : IDisposable
     public void UpdaterAppliesPackageUnderMono()
     {
         var exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
-            "../../../../../001_AgendaPlayerUpdater/bin/Debug/net48/AgendaIptv.Updater.exe"));
+            "../../../../../AgendaPlayerUpdater/bin/Debug/net48/AgendaIptv.Updater.exe"));
         var install = Path.Combine(_dir, "install");
         var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DISPLAY") is { Length: > 0 } ? "mono" : "xvfb-run")
         {
