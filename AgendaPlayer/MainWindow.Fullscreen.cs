@@ -245,8 +245,8 @@ public partial class MainWindow
         _savedRect = WindowState == WindowState.Maximized ? RestoreBounds : new Rect(Left, Top, ActualWidth, ActualHeight);
 
         // bounds em pixels + DPI do monitor
-        var hwndForIndex = new WindowInteropHelper(this);
-        System.Drawing.Rectangle scr = Forms.Screen.FromHandle(hwndForIndex.Handle != nint.Zero ? hwndForIndex.Handle : hwndForIndex.EnsureHandle()).Bounds;
+        var interop = new WindowInteropHelper(this);
+        System.Drawing.Rectangle scr = Forms.Screen.FromHandle(interop.Handle != nint.Zero ? interop.Handle : interop.EnsureHandle()).Bounds;
         DpiScale dpi = VisualTreeHelper.GetDpi(this);
 
         _fullscreen = true;

@@ -114,12 +114,12 @@ public partial class MainWindow : Window
         {
             return;
         }
-        bool mediaLoading = _mediaLoading;
+        bool wasLoading = _mediaLoading;
         _mediaLoading = loading;
         if (loading)
         {
             // The timestamp is taken only on the change from not loading to loading.
-            if (!mediaLoading)
+            if (!wasLoading)
             {
                 _loadingShownAt = DateTime.UtcNow;
             }

@@ -851,15 +851,15 @@ public partial class MainWindow
     {
         // Nothing shows before the splash is done. The app busy overlay takes precedence, and
         // media loading shows only when the app is not busy.
-        var showSplash = _splashDone && _busy;
+        var showBusy = _splashDone && _busy;
         if (BusyOverlay != null)
         {
-            BusyOverlay.Visibility = showSplash ? Visibility.Visible : Visibility.Collapsed;
+            BusyOverlay.Visibility = showBusy ? Visibility.Visible : Visibility.Collapsed;
         }
 
         if (BusyBrand != null)
         {
-            BusyBrand.IsAnimating = showSplash;
+            BusyBrand.IsAnimating = showBusy;
         }
 
         // PiP owns the playback monitor: a lingering Opening spinner from the

@@ -245,16 +245,16 @@ internal static partial class Program
                 }
             }
 
-            var files2 = Directory.EnumerateFiles(staging, "*", SearchOption.AllDirectories).ToList();
+            var stagedFiles = Directory.EnumerateFiles(staging, "*", SearchOption.AllDirectories).ToList();
             // Each installed file is saved before it is replaced, so a stop or a failure part-way
             // puts the old install back instead of leaving old and new files mixed.
             var replaced = new List<string>();
             try
             {
-                for (int i = 0; i < files2.Count; i++)
+                for (int i = 0; i < stagedFiles.Count; i++)
                 {
                     cancel.ThrowIfCancellationRequested(); pause.Wait(cancel);
-                    string source = files2[i];
+                    string source = stagedFiles[i];
                     string relative = source.Substring(staging.Length).TrimStart(Path.DirectorySeparatorChar);
                     if (relative.EndsWith(Path.DirectorySeparatorChar + "plugins.dat", StringComparison.OrdinalIgnoreCase)
                         || relative.Equals("plugins.dat", StringComparison.OrdinalIgnoreCase)) continue;
@@ -269,7 +269,7 @@ internal static partial class Program
                     }
                     replaced.Add(relative);
                     CopyOver(source, target);
-                    if (i % 20 == 0) status(50 + (int)(48.0 * (i + 1) / Math.Max(files2.Count, 1)), "نسخ الملفات...");
+                    if (i % 20 == 0) status(50 + (int)(48.0 * (i + 1) / Math.Max(stagedFiles.Count, 1)), "نسخ الملفات...");
                 }
             }
             catch
