@@ -507,7 +507,7 @@ public partial class MainWindow
         // button offers to delete the whole series instead.
         var pending = episodes
             .Where(ep => !_downloads.HasLocal(
-                Services.DownloadManager.EpisodeKey(_currentPlaylist.Id, item.Id, ep.Id)))
+                DownloadManager.EpisodeKey(_currentPlaylist.Id, item.Id, ep.Id)))
             .ToList();
         if (pending.Count == 0)
         {

@@ -64,7 +64,8 @@ public partial class MainWindow
         _episodes.Clear();
         _episodeIndex = -1;
         _playingKind = CatalogKind.Live;
-        ResetSeekUi();        UpdateTransportUi();
+        ResetSeekUi();
+        UpdateTransportUi();
     }
 
     private async Task StopTimeshiftAsync()
@@ -83,7 +84,7 @@ public partial class MainWindow
     {
         Dispatcher.BeginInvoke(() =>
         {
-            foreach (Window w in System.Windows.Application.Current.Windows)
+            foreach (Window w in Application.Current.Windows)
             {
                 if (w.Title != "LibVLCSharp.WPF") continue;
                 if (_pip is not null && w.Owner == _pip)
@@ -397,7 +398,6 @@ public partial class MainWindow
             // tela cheia real: cobre o monitor inteiro (sem taskbar)
             info.MaxPosition = new NativePoint { X = 0, Y = 0 };
             info.MaxSize = new NativePoint { X = area.Right - area.Left, Y = area.Bottom - area.Top };
-            info.MaxTrackSize = info.MaxSize;
         }
         else
         {
@@ -480,7 +480,7 @@ public partial class MainWindow
         nint hwnd = new WindowInteropHelper(this).Handle;
         if (hwnd == nint.Zero) return;
         Forms.Screen scr = Forms.Screen.FromHandle(hwnd);
-        System.Windows.DpiScale dpi = VisualTreeHelper.GetDpi(this);
+        DpiScale dpi = VisualTreeHelper.GetDpi(this);
         double width = Math.Max(560, scr.Bounds.Width / dpi.DpiScaleX - 96);
         _fsHudWindow.Width = width;
         _fsHudWindow.Measure(new Size(width, double.PositiveInfinity));

@@ -125,7 +125,7 @@ public partial class MainWindow : Window
             }
             // A null or negative percent, or one at 99.5 or above (which would format as "100%"),
             // shows guard text or nothing. A value of 42.4 shows "42%".
-            if (!percent.HasValue || percent.GetValueOrDefault() < 0f || percent.GetValueOrDefault() >= 99.5f)
+            if (!percent.HasValue || percent < 0f || percent >= 99.5f)
             {
                 if (_nowItem?.Kind == CatalogKind.Live && LiveGuard.IsOn(_liveGuardLevel))
                 {
@@ -144,31 +144,33 @@ public partial class MainWindow : Window
             {
                 // Numeric text is forced left-to-right so the "%" stays after the digits in
                 // right-to-left languages.
-                MediaBusyText.FlowDirection = percent.HasValue && percent.GetValueOrDefault() >= 0f ? global::System.Windows.FlowDirection.LeftToRight : Loc.Flow;
+                MediaBusyText.FlowDirection = percent >= 0f ? FlowDirection.LeftToRight : Loc.Flow;
             }
         }
         if (MediaBusyTitle != null)
         {
             // The title reads as stream protection only while loading a live item with the guard
             // on.
-            MediaBusyTitle.Text = ((!loading || !(_nowItem?.Kind == CatalogKind.Live) || !LiveGuard.IsOn(_liveGuardLevel)) ? Loc.T("Loc.Loading") : Loc.T("Loc.StreamProtect"));
+            MediaBusyTitle.Text = loading && _nowItem?.Kind == CatalogKind.Live && LiveGuard.IsOn(_liveGuardLevel)
+                ? Loc.T("Loc.StreamProtect")
+                : Loc.T("Loc.Loading");
         }
         if (MediaBusyBar != null)
         {
             // Known progress drives a determinate bar, clamped so that 120 shows as 100.
-            if (loading && percent.HasValue && percent.GetValueOrDefault() >= 0f)
+            if (loading && percent >= 0f)
             {
-                MediaBusyBar!.IsIndeterminate = false;
-                MediaBusyBar!.Value = (double)Math.Clamp(percent.Value, 0f, 100f);
+                MediaBusyBar.IsIndeterminate = false;
+                MediaBusyBar.Value = Math.Clamp(percent.Value, 0f, 100f);
             }
             else
             {
-                MediaBusyBar!.IsIndeterminate = true;
+                MediaBusyBar.IsIndeterminate = true;
             }
         }
         if (BusyBar != null && _busy)
         {
-            BusyBar!.IsIndeterminate = true;
+            BusyBar.IsIndeterminate = true;
         }
         UpdateBusyVisibility();
     }
@@ -210,10 +212,10 @@ public partial class MainWindow : Window
         _pip.NextRequested += () => PlayEpisodeAt(_episodeIndex + 1);
         // The window is shown and laid out before the player is attached to it.
         _pip.Show();
-        _pip!.UpdateLayout();
+        _pip.UpdateLayout();
         await _pip.AttachAsync(_mediaPlayer);
         // The PiP volume falls back to 80 when there is no slider.
-        _pip!.SetVolume(VolumeSlider?.Value ?? 80.0);
+        _pip.SetVolume(VolumeSlider?.Value ?? 80.0);
         NeutralizeVlcOverlay();
         SyncPipWindow();
         UpdatePipButtons();

@@ -65,7 +65,7 @@ public partial class MainWindow
             if (_currentPlaylist?.Kind == PlaylistKind.Xtream)
                 _ = OpenSeriesEpisodesAsync(item);
             else if (!string.IsNullOrWhiteSpace(item.PlayUrl))
-                Play(item.PlayUrl!, item.Name, item.Plot, item.Kind, item);
+                Play(item.PlayUrl, item.Name, item.Plot, item.Kind, item);
         }
     }
 
@@ -80,7 +80,7 @@ public partial class MainWindow
             return;
         }
 
-        Play(item.PlayUrl!, item.Name, item.Plot, item.Kind, item);
+        Play(item.PlayUrl, item.Name, item.Plot, item.Kind, item);
     }
 
     private async Task OpenSeriesEpisodesAsync(CatalogItem series)
@@ -96,7 +96,7 @@ public partial class MainWindow
         try
         {
             var password = PlaylistStore.Unprotect(_currentPlaylist.PasswordProtected);
-            var client = new Services.XtreamClient(_http);
+            var client = new XtreamClient(_http);
             var eps = await client.GetEpisodesAsync(
                 _currentPlaylist.Server, _currentPlaylist.Username, password, catalogSeries.Id);
 
@@ -190,8 +190,7 @@ public partial class MainWindow
     {
         if (_suppressEpisode)
             return;
-        var item = EpisodeList.SelectedItem;
-        if (item is not EpisodeItem episode)
+        if (EpisodeList.SelectedItem is not EpisodeItem episode)
             return;
         // The list shown may be a filtered copy, so the index is looked up in _episodes by id and
         // link; reference equality is the fallback.

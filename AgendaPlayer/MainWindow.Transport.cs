@@ -132,7 +132,7 @@ public partial class MainWindow
         // Native hit test first: the point counts as HUD when the window under it is the HUD
         // window, one of its children, or has the HUD as its root ancestor (GA_ROOT). Before the
         // handle exists, or when the native test misses, the FsBar rectangle decides.
-        var hwnd = new System.Windows.Interop.WindowInteropHelper(_fsHudWindow!).Handle;
+        var hwnd = new System.Windows.Interop.WindowInteropHelper(hud).Handle;
         if (hwnd != nint.Zero)
         {
             var hit = WindowFromPoint(new NativePoint { X = screenX, Y = screenY });
@@ -156,7 +156,7 @@ public partial class MainWindow
         }
 
         GetWindowThreadProcessId(hit, out var pid);
-        return (int)pid == System.Environment.ProcessId;
+        return (int)pid == Environment.ProcessId;
     }
 
     private static bool IsPointOverElement(FrameworkElement? element, int screenX, int screenY)
@@ -186,7 +186,7 @@ public partial class MainWindow
         }
     }
 
-    private static string DisplayMeta(string plot)
+    private static string DisplayMeta(string? plot)
     {
         // Blank text gives an empty string. Text that starts with "http" in any case, or contains
         // "://", is treated as a link and also hidden, so only prose reaches the metadata line.

@@ -470,7 +470,7 @@ public partial class MainWindow : Window
             SideTitle.Text = SectionTitle();
         else if (SideTitle != null && _openCategory?.Id == "*")
             SideTitle.Text = Loc.T("Loc.All");
-        else if (SideTitle != null && _openCategory?.Id == MainWindow.FavoritesCategoryId)
+        else if (SideTitle != null && _openCategory?.Id == FavoritesCategoryId)
             SideTitle.Text = Loc.T("Loc.Favorite");
 
         if (_nowItem == null && IdleTitle != null)

@@ -211,7 +211,7 @@ public partial class MarqueeText : UserControl
             _pauseTicks = PauseTicks;
         }
 
-        Slide!.X = _offset;
+        Slide.X = _offset;
     }
 
     private double MeasureText(string text)
